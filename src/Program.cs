@@ -14,6 +14,81 @@ static class Program
         .OfType<System.Reflection.AssemblyInformationalVersionAttribute>()
         .Single().InformationalVersion.Split('+')[0];
 
+    static async Task<int> Main(string[] args)
+    {
+        using var cancel = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; cancel.Cancel(); };
+        // Set once a store connection exists, so every later message and reply is redacted.
+        string? credential = null;
+        try
+        {
+            if (args is ["--version"])
+            {
+                Console.WriteLine(Version);
+                return 0;
+            }
+            var catalog = OperationCatalog.Load();
+            if (args is [] or [.., "--help"]) return catalog.ShowHelp(args is [] ? args : args[..^1]) ? 0 : Unknown(2);
+            switch (args)
+            {
+                case ["tools", "list"]:
+                    Write(new JsonObject { ["tools"] = new JsonArray([.. catalog.Operations.Select(operation => operation.Tool.DeepClone())]) }, null);
+                    return 0;
+                case ["tools", "describe", var name]:
+                    if (catalog.Named(name) is not { } described) return Unknown(2);
+                    Write(described.Tool, null);
+                    return 0;
+                case ["uploads", "resume", .. var rest]:
+                    var options = CommandArguments.Options(rest);
+                    if (options.Count != 2 || !options.TryGetValue("--upload-id", out var rawId) || !options.TryGetValue("--file", out var file))
+                        throw new ArgumentException("Supply exactly --upload-id <uuid> and --file <build.zip>.");
+                    if (!Guid.TryParse(rawId, out var uploadId)) throw new ArgumentException("--upload-id must be a UUID.");
+                    using (var store = new StoreConnection(catalog))
+                    {
+                        credential = store.Credential;
+                        return Finish(await UploadTransfer.Resume(store, uploadId, file, cancel.Token), credential);
+                    }
+            }
+            var (operation, words) = args switch
+            {
+                ["tools", "call", var name, .. var rest] => (catalog.Named(name), rest),
+                [var group, var action, .. var rest] => (catalog.Command($"{group} {action}"), rest),
+                _ => (null, args),
+            };
+            if (operation is null) return Unknown(2);
+            var arguments = await CommandArguments.Read(operation, words, cancel.Token);
+            using (var store = new StoreConnection(catalog))
+            {
+                credential = store.Credential;
+                return Finish(await store.Call(operation, arguments, cancel.Token), credential);
+            }
+        }
+        catch (UncertainWrite uncertain)
+        {
+            if (uncertain.Reply is { } reply) Write(reply.Json, credential);
+            Console.Error.WriteLine(Redact(uncertain.Recovery, credential));
+            return 3;
+        }
+        // JSON that fails to parse before the store is reached is the user's input; afterwards it
+        // is the store's reply.
+        catch (Exception error) when (error is ArgumentException or IOException || error is JsonException && credential is null)
+        {
+            Console.Error.WriteLine(Redact(error.Message, credential));
+            return 2;
+        }
+        catch (Exception error) when (error is HttpRequestException or InvalidDataException or JsonException or OperationCanceledException)
+        {
+            Console.Error.WriteLine(Redact(error.Message, credential));
+            return 1;
+        }
+    }
+
+    static int Finish(ApiReply? reply, string credential)
+    {
+        if (reply is not null) Write(reply.Json, credential);
+        return reply is { Success: true } ? 0 : 1;
+    }
+
     static string Redact(string text, string? credential)
     {
         return credential is null ? text : text.Replace(credential, "[redacted]", StringComparison.Ordinal);

@@ -119,6 +119,29 @@ sealed partial class StoreConnection : IDisposable
         catch (Exception e) when (e is HttpRequestException or IOException or OperationCanceledException or JsonException or InvalidDataException) { return null; }
     }
 
+    public async Task<ApiReply> Send(HttpRequestMessage request, CancellationToken ct)
+    {
+        // A write that failed in flight may still have reached the store, so its outcome is
+        // unknown; a read can simply fail.
+        var write = request.Method != HttpMethod.Get;
+        HttpResponseMessage response;
+        try { response = await http.SendAsync(request, ct); }
+        catch (Exception e) when (write && (e is HttpRequestException || e is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            throw new UncertainWrite();
+        }
+        using (response)
+        {
+            JsonObject? json;
+            try { json = await JsonNode.ParseAsync(await response.Content.ReadAsStreamAsync(ct), cancellationToken: ct) as JsonObject; }
+            catch (JsonException) { json = null; }
+            var reply = json is null ? null : new ApiReply((int)response.StatusCode, json, response.IsSuccessStatusCode);
+            // A 5xx answer to a write does not say whether the change was kept.
+            if (write && (int)response.StatusCode >= 500) throw new UncertainWrite(reply);
+            return reply ?? throw new InvalidDataException($"The store answered {(int)response.StatusCode} without a JSON object.");
+        }
+    }
+
     public void Dispose() => http.Dispose();
 }
 
