@@ -18,7 +18,7 @@ static class Program
     {
         using var cancel = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cancel.Cancel(); };
-        // Set once a store connection exists, so every later message and reply is redacted.
+        // Set by Reply once a store connection exists.
         string? credential = null;
         try
         {
@@ -43,11 +43,7 @@ static class Program
                     if (options.Count != 2 || !options.TryGetValue("--upload-id", out var rawId) || !options.TryGetValue("--file", out var file))
                         throw new ArgumentException("Supply exactly --upload-id <uuid> and --file <build.zip>.");
                     if (!Guid.TryParse(rawId, out var uploadId)) throw new ArgumentException("--upload-id must be a UUID.");
-                    using (var store = new StoreConnection(catalog))
-                    {
-                        credential = store.Credential;
-                        return Finish(await UploadTransfer.Resume(store, uploadId, file, cancel.Token), credential);
-                    }
+                    return await Reply(catalog, store => UploadTransfer.Resume(store, uploadId, file, cancel.Token));
             }
             var (operation, words) = args switch
             {
@@ -57,11 +53,7 @@ static class Program
             };
             if (operation is null) return Unknown(2);
             var arguments = await CommandArguments.Read(operation, words, cancel.Token);
-            using (var store = new StoreConnection(catalog))
-            {
-                credential = store.Credential;
-                return Finish(await store.Call(operation, arguments, cancel.Token), credential);
-            }
+            return await Reply(catalog, async store => await store.Call(operation, arguments, cancel.Token));
         }
         catch (UncertainWrite uncertain)
         {
@@ -81,12 +73,16 @@ static class Program
             Console.Error.WriteLine(Redact(error.Message, credential));
             return 1;
         }
-    }
 
-    static int Finish(ApiReply? reply, string credential)
-    {
-        if (reply is not null) Write(reply.Json, credential);
-        return reply is { Success: true } ? 0 : 1;
+        // The credential is known from here on, so the reply and every later message are redacted.
+        async Task<int> Reply(OperationCatalog catalog, Func<StoreConnection, Task<ApiReply?>> call)
+        {
+            using var store = new StoreConnection(catalog);
+            credential = store.Credential;
+            var reply = await call(store);
+            if (reply is not null) Write(reply.Json, credential);
+            return reply is { Success: true } ? 0 : 1;
+        }
     }
 
     static string Redact(string text, string? credential)
