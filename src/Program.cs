@@ -105,7 +105,7 @@ static class Program
             && json.Contains(JsonEncodedText.Encode(credential).ToString(), StringComparison.Ordinal))
         {
             using var document = JsonDocument.Parse(json);
-            using var stream = new System.IO.MemoryStream();
+            using var stream = new MemoryStream();
             using var writer = new Utf8JsonWriter(stream);
             WriteRedacted(writer, document.RootElement, credential);
             writer.Flush();

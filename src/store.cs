@@ -152,7 +152,7 @@ static class UploadTransfer
     static UploadState ReadStatus(ApiReply reply, Guid id)
     {
         var status = reply.Json["data"] is { } data
-            ? data.Deserialize<UploadState>(System.Text.Json.JsonSerializerOptions.Web) : null;
+            ? data.Deserialize<UploadState>(JsonSerializerOptions.Web) : null;
         // Part count must equal ceil(ExpectedBytes / PartSizeBytes), e.g. 10,000,000 bytes at
         // 4,194,304 per part gives 3 parts; received part numbers must lie within 1..PartCount.
         if (status is null || status.UploadId != id || string.IsNullOrEmpty(status.State)
