@@ -209,13 +209,13 @@ static class UploadTransfer
             {
                 // After an uncertain part write, the store's status decides whether that part
                 // arrived; only a confirmed part lets the loop continue.
-                var footprint = await store.TryUploadStatus(id, ct);
-                if (footprint is null || !footprint.Success || !ReadStatus(footprint, id).ReceivedParts.Contains(part))
+                var probe = await store.TryUploadStatus(id, ct);
+                if (probe is null || !probe.Success || !ReadStatus(probe, id).ReceivedParts.Contains(part))
                 {
                     uncertain.Recovery = "Run 'bellario uploads resume' with the same upload ID and original ZIP to send the outstanding parts.";
                     throw;
                 }
-                statusReply = footprint;
+                statusReply = probe;
             }
             if (!statusReply.Success)
                 return statusReply;
