@@ -22,7 +22,7 @@ sealed class UncertainWrite : Exception
     }
 }
 
-sealed partial class StoreConnection : IDisposable
+sealed class StoreConnection : IDisposable
 {
     readonly HttpClient http;
     readonly Operation uploadStatus;
