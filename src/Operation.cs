@@ -45,7 +45,7 @@ internal sealed record OperationCatalog(string Version, Operation[] Operations)
             return true;
         }
 
-        // Joins the words into one command string so "orders list" matches an operation's Command
+        // Joins the words into one command string so "news list" matches an operation's Command
         // exactly.
         var command = string.Join(' ', words);
         if (Command(command) is { } operation)
@@ -167,7 +167,7 @@ internal sealed record Operation(string Command, JsonObject Tool, string Method,
 internal sealed record ArgumentBinding(string Name, string Source, string HttpName)
 {
     /// <summary>
-    /// A name such as "orderId" gives the flag "--order-id".
+    /// A name such as "gameId" gives the flag "--game-id".
     /// </summary>
     public string Flag => "--" + JsonNamingPolicy.KebabCaseLower.ConvertName(Name);
 }
